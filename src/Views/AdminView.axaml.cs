@@ -4,13 +4,7 @@ using Avalonia.Markup.Xaml;
 
 namespace SeltaVo.Views;
 
-public class AdminView : UserControl
+public partial class AdminView : UserControl
 {
     public AdminView() => InitializeComponent();
-
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml) AvaloniaXamlLoader.Load(this);
-    }
 }
