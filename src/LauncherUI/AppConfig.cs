@@ -5,8 +5,8 @@ namespace SeltaVo
 {
     public static class AppConfig
     {
-        public const string ApiBaseUrl = "https://api.blockrealm.example/";   
-        public const string ServerHost = "203.0.113.10";
+        public static readonly string ApiBaseUrl = Environment.GetEnvironmentVariable("MIVEFEN_API_URL") ?? "https://api.blockrealm.example/";
+        public static readonly string ServerHost = Environment.GetEnvironmentVariable("MIVEFEN_SERVER_HOST") ?? "203.0.113.10";
         public const int ServerPort = 19101;
         public const string WebsiteUrl = "https://blockrealm.example";
         public const string RegisterUrl = "https://blockrealm.example/kayit";

@@ -18,14 +18,14 @@ public class ApiClient
 {
     private readonly HttpClient _http = new()
     {
-        BaseAddress = new Uri("https://api.game-portal.example/"),
+        BaseAddress = new Uri(AppConfig.ApiBaseUrl),
         Timeout = TimeSpan.FromSeconds(30),
     };
 
     public ApiClient()
     {
         _http.DefaultRequestHeaders.Add("X-Hwid", HwidService.Hwid);
-        _http.DefaultRequestHeaders.UserAgent.ParseAdd("MiveFen/2.0.0");
+        _http.DefaultRequestHeaders.UserAgent.ParseAdd($"{AppConfig.LauncherName}/{AppConfig.LauncherVersion}");
     }
 
     public string? Token

@@ -32,7 +32,7 @@ public class GameService
 
     private static readonly HttpClient FabricMeta = new()
     {
-        BaseAddress = new Uri("https://meta.fabricmc.net/"),
+        BaseAddress = new Uri(Environment.GetEnvironmentVariable("MIVEFEN_FABRIC_META_URL") ?? "https://meta.fabricmc.net/"),
     };
 
     public GameService(ApiClient api)
@@ -78,10 +78,10 @@ public class GameService
             Session = MSession.CreateOfflineSession(username),
             MaximumRamMb = ramMb,
             MinimumRamMb = Math.Min(1024, ramMb),
-            ServerIp = "203.0.113.10",
-            ServerPort = 19101,
-            GameLauncherName = "MiveFen",
-            GameLauncherVersion = "2.0.0",
+            ServerIp = AppConfig.ServerHost,
+            ServerPort = AppConfig.ServerPort,
+            GameLauncherName = AppConfig.LauncherName,
+            GameLauncherVersion = AppConfig.LauncherVersion,
         }, ct);
 
         Enforce();

@@ -49,10 +49,10 @@ public partial class ShellViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    private static void OpenWebsite() => OpenUrl("https://game-portal.example");
+    private static void OpenWebsite() => OpenUrl(AppConfig.WebsiteUrl);
 
     [RelayCommand]
-    private static void OpenDiscord() => OpenUrl("https://discord.gg/example-invite");
+    private static void OpenDiscord() => OpenUrl(AppConfig.DiscordUrl);
 
     [RelayCommand]
     private async Task Logout()

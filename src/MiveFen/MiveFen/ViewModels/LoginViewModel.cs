@@ -28,7 +28,7 @@ public partial class LoginViewModel : ViewModelBase
     [ObservableProperty] private bool isBusy;
 
     [RelayCommand]
-    private static void OpenRegister() => OpenUrl("https://launcher-site.example/kayit");
+    private static void OpenRegister() => OpenUrl(AppConfig.RegisterUrl);
 
     [RelayCommand]
     private async Task Submit()

@@ -109,7 +109,7 @@ public partial class PlayViewModel : ViewModelBase
     private async Task RefreshStatus()
     {
         ServerStatusText = "Kontrol ediliyor...";
-        var s = await ServerStatusService.PingAsync("203.0.113.10", 19101);
+        var s = await ServerStatusService.PingAsync(AppConfig.ServerHost, AppConfig.ServerPort);
         IsServerOnline = s.Online;
         ServerStatusText = s.Online ? "Çevrimiçi" : "Çevrimdışı";
         PlayersText = s.Online ? $"{s.Players} / {s.MaxPlayers}" : "-";
