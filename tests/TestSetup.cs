@@ -37,7 +37,7 @@ public static class TestSetup
     public static void StartServer()
     {
         string[] args = ["--port", "15080", "--mods", ServerMods, "--motd", "Test sunucusu", "--max-players", "20"];
-        foreach (var name in new[] { "oyuncu", "kurban", "hwidli", "silinecek", "yasakli" })
+        foreach (var name in new[] { "oyuncu", "kurban", "hwidli", "silinecek", "yasakli", "cezali" })
             args = [.. args, "--user", name + ":" + name + "123"];
         Server = StandInServer.Build([.. args, "--admin", "yonetici:yonetici123"]);
         Server.StartAsync().GetAwaiter().GetResult();

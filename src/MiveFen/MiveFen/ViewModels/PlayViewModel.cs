@@ -71,6 +71,7 @@ public partial class PlayViewModel : ViewModelBase
 
         var prog = new Progress<LaunchProgress>(p =>
         {
+            if (IsGameRunning) return; // geç gelen bildirim "oyun açık" yazısını ezmesin
             StatusText = p.Status;
             Progress = p.Percent;
         });
