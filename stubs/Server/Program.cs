@@ -79,7 +79,9 @@ public static class StandInServer
         builder.WebHost.UseUrls($"http://127.0.0.1:{s.Port}");
         builder.Services.AddSingleton(s);
         var app = builder.Build();
-        app.Lifetime.ApplicationStarted.Register(() => _ = ServeStatusAsync(s, app.Lifetime.ApplicationStopping));
+        var status = new TcpListener(IPAddress.Loopback, s.StatusPort);
+        status.Start();
+        _ = ServeStatusAsync(status, s, app.Lifetime.ApplicationStopping);
 
         // Auth ---------------------------------------------------------------
         app.MapPost("/api/auth/login", (LoginRequest req, HttpContext http) =>
@@ -292,10 +294,8 @@ public static class StandInServer
     }
 
     // Minecraft server-list ping: handshake, status request -> JSON, ping -> pong.
-    private static async Task ServeStatusAsync(State s, CancellationToken stop)
+    private static async Task ServeStatusAsync(TcpListener listener, State s, CancellationToken stop)
     {
-        var listener = new TcpListener(IPAddress.Loopback, s.StatusPort);
-        listener.Start();
         stop.Register(listener.Stop);
         while (!stop.IsCancellationRequested)
         {
