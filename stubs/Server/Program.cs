@@ -81,7 +81,7 @@ public static class StandInServer
         var app = builder.Build();
         var status = new TcpListener(IPAddress.Loopback, s.StatusPort);
         status.Start();
-        _ = ServeStatusAsync(status, s, app.Lifetime.ApplicationStopping);
+        _ = Task.Run(() => ServeStatusAsync(status, s, app.Lifetime.ApplicationStopping));
 
         // Auth ---------------------------------------------------------------
         app.MapPost("/api/auth/login", (LoginRequest req, HttpContext http) =>
