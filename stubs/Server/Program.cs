@@ -42,6 +42,8 @@ public class State
 
 public static class StandInServer
 {
+    private const string SessionEnded = "Oturumun sona erdi, tekrar giriş yap.";
+
     public static void Main(string[] args)
     {
         var app = Build(args);
@@ -121,7 +123,7 @@ public static class StandInServer
             lock (s)
             {
                 if (Caller(http, s) is not { } account)
-                    return Error(401, "Oturumun sona erdi, tekrar giriş yap.");
+                    return Error(401, SessionEnded);
                 return BanMessage(s, account, null) is { } banned
                     ? Error(403, banned)
                     : Results.Ok(new UserInfo(account.Username, account.IsAdmin));
@@ -161,7 +163,7 @@ public static class StandInServer
             lock (s)
             {
                 if (Caller(http, s) is not { } account)
-                    return Error(401, "Oturumun sona erdi, tekrar giriş yap.");
+                    return Error(401, SessionEnded);
                 if (BanMessage(s, account, http.Request.Headers["X-Hwid"].ToString()) is { } banned)
                     return Error(403, banned);
                 s.Tickets[account.Id] = DateTime.UtcNow.AddMinutes(10);
@@ -185,7 +187,7 @@ public static class StandInServer
         {
             Account? caller;
             lock (s) caller = Caller(ctx.HttpContext, s);
-            if (caller is null) return Error(401, "Oturumun sona erdi, tekrar giriş yap.");
+            if (caller is null) return Error(401, SessionEnded);
             if (!caller.IsAdmin) return Error(403, "Bu işlem için yetkin yok.");
             return await next(ctx);
         });
@@ -275,7 +277,7 @@ public static class StandInServer
 
     private static IResult? LoggedIn(HttpContext http, State s)
     {
-        lock (s) return Caller(http, s) is null ? Error(401, "Oturumun sona erdi, tekrar giriş yap.") : null;
+        lock (s) return Caller(http, s) is null ? Error(401, SessionEnded) : null;
     }
 
     private static string? BanMessage(State s, Account account, string? hwid) =>
