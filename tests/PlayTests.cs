@@ -57,8 +57,8 @@ public class PlayTests
         play.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(play.StatusText)) steps.Add(play.StatusText); };
         await play.PlayCommand.ExecuteAsync(null);
 
-        Assert.Equal(["Mod listesi alınıyor...", "Mod indiriliyor: core.jar", "Fabric hazırlanıyor...", "Oturum doğrulanıyor..."],
-            steps.Intersect(["Mod listesi alınıyor...", "Mod indiriliyor: core.jar", "Fabric hazırlanıyor...", "Oturum doğrulanıyor..."]));
+        string[] expectedSteps = ["Mod listesi alınıyor...", "Mod indiriliyor: core.jar", "Fabric hazırlanıyor...", "Oturum doğrulanıyor..."];
+        Assert.Equal(expectedSteps, steps.Intersect(expectedSteps));
         Assert.Equal(["core.jar", "sakura.jar"], Directory.GetFileSystemEntries(Mods).Select(Path.GetFileName).Order());
         Assert.Equal("core mod", File.ReadAllText(Path.Combine(Mods, "core.jar")));
         Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(Game, "resourcepacks")));

@@ -62,8 +62,8 @@ public static class StandInServer
             switch (args[i])
             {
                 case "--user" or "--admin":
-                    var (name, password) = (value.Split(':', 2)[0], value.Split(':', 2)[^1]);
-                    s.Accounts.Add(new Account { Id = s.NextId++, Username = name, Password = password, IsAdmin = args[i] == "--admin" });
+                    var login = value.Split(':', 2);
+                    s.Accounts.Add(new Account { Id = s.NextId++, Username = login[0], Password = login[^1], IsAdmin = args[i] == "--admin" });
                     break;
                 case "--mods": s.ModsDir = value; break;
                 case "--game-version": s.GameVersion = value; break;
@@ -226,8 +226,9 @@ public static class StandInServer
         admin.MapPost("/users/{id:int}/hwid-ban", (int id, BanRequest req, HttpContext http) => OnUser(s, id, a =>
         {
             (a.IsBanned, a.BanReason) = (true, req.Reason);
+            var bannedBy = Caller(http, s)!.Username;
             foreach (var hwid in a.Hwids.Where(h => s.HwidBans.All(b => b.Hwid != h)))
-                s.HwidBans.Add(new HwidBan(s.NextId++, hwid, req.Reason, Caller(http, s)!.Username, DateTime.UtcNow));
+                s.HwidBans.Add(new HwidBan(s.NextId++, hwid, req.Reason, bannedBy, DateTime.UtcNow));
         }));
         admin.MapDelete("/users/{id:int}", (int id) => OnUser(s, id, a =>
         {
