@@ -47,7 +47,14 @@ public class AdminTests
             await TestSetup.Until(() => string.Join(",", admin.Users.Select(u => u.Username).Order()) == expected);
         }
 
+        // The details of a player picked before come late and must not replace those of the one picked now.
+        TestSetup.SlowPath = "/api/admin/users/" + admin.Users.Single(u => u.Username == "hwidli").Id;
+        admin.SelectedUser = admin.Users.Single(u => u.Username == "hwidli");
         await Select(admin, "kurban");
+        var late = DateTime.UtcNow.AddSeconds(1.5);
+        await TestSetup.Until(() => DateTime.UtcNow > late);
+        TestSetup.SlowPath = null;
+        Assert.Equal("kurban", admin.Detail!.Username);
         var device = Assert.Single(admin.Detail!.Hwids);
         Assert.Equal((Device, false, "hwidli"), (device.Hwid, device.IsBanned, string.Join(",", device.Accounts)));
         Assert.Equal(("kurban@example.com", "127.0.0.1"), (admin.Detail.Email, admin.Detail.LastIp));

@@ -116,5 +116,8 @@ public class PlayTests
         Assert.Equal("core.jar bozuk indi, tekrar dene.", corrupt.Message);
         Assert.False(File.Exists(Path.Combine(Mods, "core.jar")));
         Assert.Empty(Directory.GetFiles(Path.Combine(Game, ".peltaria-tmp")));
+
+        // On another host the session token is not sent, so the stand-in refuses the download there.
+        await Assert.ThrowsAsync<HttpRequestException>(() => Sync(new("core.jar", "http://localhost:15080/api/game/mods/core.jar", "", 8)));
     }
 }

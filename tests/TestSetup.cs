@@ -20,6 +20,8 @@ public static class TestSetup
     public static readonly string ServerMods = Directory.CreateDirectory(Path.Combine(Home, "server-mods")).FullName;
     public static WebApplication Server = null!;
     public static State State => Server.Services.GetRequiredService<State>();
+    /// <summary>A request to this path is answered a second late.</summary>
+    public static string? SlowPath;
 
     [ModuleInitializer]
     internal static void Init()
@@ -40,6 +42,11 @@ public static class TestSetup
         foreach (var name in new[] { "oyuncu", "kurban", "hwidli", "silinecek", "yasakli", "cezali" })
             args = [.. args, "--user", name + ":" + name + "123"];
         Server = StandInServer.Build([.. args, "--admin", "yonetici:yonetici123"]);
+        Server.Use(async (context, next) =>
+        {
+            if (context.Request.Path == SlowPath) await Task.Delay(1000);
+            await next();
+        });
         Server.StartAsync().GetAwaiter().GetResult();
     }
 

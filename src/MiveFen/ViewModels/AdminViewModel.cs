@@ -142,8 +142,15 @@ public partial class AdminViewModel : ViewModelBase
             SelectedUser = Users.FirstOrDefault(u => u.Id == selectedId);
         });
 
+    // An answer for a player who is no longer selected is dropped, so a late one
+    // can't replace the details (and the target of the actions) of the current pick.
     private Task LoadDetail()
-        => Run(async () => Detail = SelectedUser is null ? null : await _api.GetUserAsync(SelectedUser.Id));
+        => Run(async () =>
+        {
+            var user = SelectedUser;
+            var detail = user is null ? null : await _api.GetUserAsync(user.Id);
+            if (SelectedUser?.Id == user?.Id) Detail = detail;
+        });
 
     private Task LoadHwidBans()
         => Run(async () =>

@@ -57,10 +57,16 @@ public class ApiClient
     public Task<LaunchTicketResponse?> CreateLaunchTicketAsync()
         => SendAsync<LaunchTicketResponse>(HttpMethod.Post, "api/game/launch-ticket");
 
+    // Başka sunuculardan indirirken oturum token'ı ve HWID başlığı gönderilmez.
+    private static readonly HttpClient PlainHttp = new();
+
     /// <summary>Büyük dosyaları (ör. mod jar'ları) diske akıtarak indirir.</summary>
     public async Task DownloadAsync(string url, string destination, CancellationToken ct = default)
     {
-        using var response = await _http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct);
+        var uri = new Uri(_http.BaseAddress!, url);
+        var http = Uri.Compare(uri, _http.BaseAddress, UriComponents.SchemeAndServer, UriFormat.UriEscaped,
+            StringComparison.OrdinalIgnoreCase) == 0 ? _http : PlainHttp;
+        using var response = await http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, ct);
         response.EnsureSuccessStatusCode();
         await using var file = File.Create(destination);
         await response.Content.CopyToAsync(file, ct);
