@@ -48,8 +48,9 @@ public class AdminTests
         }
 
         // The details of a player picked before come late and must not replace those of the one picked now.
-        TestSetup.SlowPath = "/api/admin/users/" + admin.Users.Single(u => u.Username == "hwidli").Id;
-        admin.SelectedUser = admin.Users.Single(u => u.Username == "hwidli");
+        var hwidli = admin.Users.Single(u => u.Username == "hwidli");
+        TestSetup.SlowPath = "/api/admin/users/" + hwidli.Id;
+        admin.SelectedUser = hwidli;
         await Select(admin, "kurban");
         var late = DateTime.UtcNow.AddSeconds(1.5);
         await TestSetup.Until(() => DateTime.UtcNow > late);
