@@ -1,6 +1,4 @@
-using System.Diagnostics.CodeAnalysis;
 using Avalonia.Controls;
-using Avalonia.Markup.Xaml;
 
 namespace SeltaVo.Views;
 

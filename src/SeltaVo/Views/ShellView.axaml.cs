@@ -1,10 +1,4 @@
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Input;
-using Avalonia.Markup.Xaml;
-using SeltaVo.Controls;
-using SeltaVo.Services;
-using SeltaVo.ViewModels;
 
 namespace SeltaVo.Views;
 
