@@ -10,12 +10,12 @@ namespace SeltaVo.ViewModels;
 public partial class LoginViewModel : ViewModelBase
 {
     private readonly ApiClient _api;
-    private readonly Action<AuthResponse, bool> _onSuccess;
+    private readonly Action<AuthResponse, bool> _onLoggedIn;
 
     public LoginViewModel(ApiClient api, Action<AuthResponse, bool> onLoggedIn)
     {
         _api = api;
-        _onSuccess = onLoggedIn;
+        _onLoggedIn = onLoggedIn;
         Username = "";
         Password = "";
         RememberMe = true;
@@ -46,7 +46,7 @@ public partial class LoginViewModel : ViewModelBase
         try
         {
             var response = await _api.LoginAsync(Username.Trim(), Password);
-            _onSuccess(response, RememberMe);
+            _onLoggedIn(response, RememberMe);
         }
         catch (ApiException ex)
         {
